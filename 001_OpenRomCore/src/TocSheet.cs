@@ -134,6 +134,26 @@ public static partial class TocSheet
     /// <summary>Decodes a BCD byte.</summary>
     internal static int BcdToInt(byte b) => (b >> 4) * 10 + (b & 0x0F);
 
+    /// <summary>
+    /// The address a raw sector carries after its 12 sync bytes, as frames less the 150-frame
+    /// lead-in; null without a sync pattern or when the read fails.
+    /// </summary>
+    internal static long? SectorAddress(string file, long offset)
+    {
+        ReadOnlySpan<byte> sync = [0x00, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x00];
+        try
+        {
+            using var fs = File.OpenRead(file);
+            var header = new byte[15];
+            fs.Position = offset;
+            if (fs.ReadAtLeast(header, header.Length, throwOnEndOfStream: false) < header.Length
+                || !header.AsSpan(0, 12).SequenceEqual(sync))
+                return null;
+            return (BcdToInt(header[12]) * 60L + BcdToInt(header[13])) * 75 + BcdToInt(header[14]) - 150;
+        }
+        catch { return null; }
+    }
+
     private static List<Entry> Read(string path, out string[] lines)
     {
         string dir = Path.GetDirectoryName(Path.GetFullPath(path)) ?? string.Empty;

@@ -11,6 +11,15 @@ namespace OpenRom.Core.Patching;
 public sealed record PatchCheck(string Label, CheckOutcome Outcome);
 
 /// <summary>
+/// Skipped when the caller asked to ignore checksums.
+/// </summary>
+public enum CheckOutcome
+{
+    Passed,
+    Skipped,
+}
+
+/// <summary>
 /// Result of a patch build, carrying the output format and the
 /// conformance checks.
 /// </summary>

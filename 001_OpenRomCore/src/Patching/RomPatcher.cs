@@ -373,6 +373,58 @@ public static partial class RomPatcher {
 		context.checks.Add(new PatchCheck("ROM data block", Outcome(context.ignoreChecksum)));
 	}
 
+	/// PPF1, PPF2 and PPF3: records of bytes written at their offsets into a copy of the ROM. PPF2
+	/// checks the ROM size and a 1024-byte block, PPF3 the block when it carries one; both may end
+	/// with a FILE_ID.DIZ, and PPF3 undo data is skipped.
+	private static PatchReport ApplyPpf(string patchPath, string romPath, string outputPath, bool ignoreChecksum) {
+		using var patch = File.OpenRead(patchPath);
+		var header = ReadUpTo(patch, 60);
+		if (header.Length < 56)
+			throw new PatchException("Patch file is too small or corrupted.");
+		var version = Encoding.ASCII.GetString(header, 0, 5) switch {
+			"PPF10" => 1,
+			"PPF20" => 2,
+			"PPF30" => 3,
+			_ => throw new PatchException("Not a valid PPF patch.")
+		};
+		using var output = CopyRomToOutput(romPath, outputPath);
+		var context = new PatchContext {
+			patch = patch, output = output, ignoreChecksum = ignoreChecksum, checks = [], patchLen = patch.Length, version = version
+		};
+		long dataStart = 56;
+		var undo = false;
+		if (version == 2) {
+			patch.Position = 56;
+			if (!ignoreChecksum && ReadUInt32LE(patch) != output.Length)
+				throw new PatchException("ROM is not compatible with this patch.");
+			context.checks.Add(new PatchCheck("ROM size", Outcome(ignoreChecksum)));
+			VerifyBlock(60, 0x9320, ref context);
+			dataStart = 1084;
+		} else if (version == 3) {
+			undo = header[58] != 0;
+			dataStart = 60;
+			if (header[57] != 0) { // block check; image type 1 (GI) keeps it at another place
+				VerifyBlock(60, header[56] == 1 ? 0x80A0 : 0x9320, ref context);
+				dataStart = 1084;
+			}
+		}
+		var end = patch.Length;
+		if (version > 1 && ReadDizLength(ref context) is var diz and > 0)
+			end -= "@BEGIN_FILE_ID.DIZ".Length + diz + "@END_FILE_ID.DIZ".Length + (version == 2 ? 4 : 2);
+		patch.Position = dataStart;
+		while (patch.Position < end) {
+			var offset = version == 3 ? BinaryPrimitives.ReadInt64LittleEndian(ReadUpTo(patch, 8)) : ReadUInt32LE(patch);
+			var size = patch.ReadByte();
+			if (size == -1)
+				break;
+			output.Position = offset;
+			CopyBytes(patch, output, size);
+			if (undo)
+				patch.Position += size;
+		}
+		return new PatchReport("PPF" + version, context.checks);
+	}
+
 	/// Length of the FILE_ID.DIZ block at the end of the patch, or 0 when there is none.
 	private static int ReadDizLength(ref PatchContext context) {
 		context.patch.Position = context.patchLen - (context.version == 2 ? 4 : 2) - 4;
@@ -396,6 +448,36 @@ public static partial class RomPatcher {
 		if (magic.AsSpan().StartsWith("APS1"u8))
 			return ApplyApsGba(patchPath, romPath, outputPath, ignoreChecksum);
 		throw new PatchException("Not a valid APS patch.");
+	}
+
+	/// APS (GBA): 64 KiB blocks XORed with the ROM, each with the CRC16 of the original and of the
+	/// modified block. XOR undoes itself, so a block that already carries the modified CRC gets the
+	/// original back.
+	private static PatchReport ApplyApsGba(string patchPath, string romPath, string outputPath, bool ignoreChecksum) {
+		const int blockSize = 0x10000;
+		var patch = File.ReadAllBytes(patchPath);
+		if (patch.Length < 12)
+			throw new PatchException("Patch file is too small or corrupted.");
+		var sourceSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(patch.AsSpan(4));
+		var targetSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(patch.AsSpan(8));
+		var rom = File.ReadAllBytes(romPath);
+		var length = Math.Max(rom.Length, Math.Max(sourceSize, targetSize));
+		var output = new byte[(length + blockSize - 1) / blockSize * blockSize];
+		rom.CopyTo(output, 0);
+		for (var pos = 12; pos < patch.Length; pos += 8 + blockSize) {
+			var offset = (int)BinaryPrimitives.ReadUInt32LittleEndian(patch.AsSpan(pos));
+			var block = output.AsSpan(offset, blockSize);
+			var crc = Checksums.Crc16(block);
+			if (!ignoreChecksum && crc != BinaryPrimitives.ReadUInt16LittleEndian(patch.AsSpan(pos + 4))
+				&& crc != BinaryPrimitives.ReadUInt16LittleEndian(patch.AsSpan(pos + 6)))
+				throw new PatchException("ROM is not compatible with this patch.");
+			var xor = patch.AsSpan(pos + 8, blockSize);
+			for (var i = 0; i < blockSize; i++)
+				block[i] ^= xor[i];
+		}
+		var reversed = rom.Length == targetSize && rom.Length != sourceSize;
+		File.WriteAllBytes(outputPath, output[..(reversed ? sourceSize : targetSize)]);
+		return new PatchReport("APS", [new PatchCheck("ROM blocks (CRC16)", Outcome(ignoreChecksum))]);
 	}
 
 	/// APS (N64): with header type 1 the patch carries the expected ROM header fields, which are
