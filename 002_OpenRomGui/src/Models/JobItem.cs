@@ -29,6 +29,14 @@ public abstract class ObservableObject : INotifyPropertyChanged
     }
 }
 
+public enum JobStatus
+{
+    Queued,
+    Converting,
+    Done,
+    Failed,
+}
+
 /// <summary>One entry in the queue of files to convert.</summary>
 public sealed class JobItem : ObservableObject
 {

@@ -4,11 +4,32 @@ using OpenRom.Gui.Services;
 
 namespace OpenRom.Gui.Models;
 
+/// <summary>Kinds of failure the app tells the user about.</summary>
+public enum OpenRomError
+{
+    UnsupportedFormat,
+    DiskSpaceLow,
+    ToolFailed,
+    ConversionFailed,
+    FileNotFound,
+    OutputDirNotFound,
+    PermissionDenied,
+    CorruptedFile,
+    UnknownError,
+}
+
 /// <summary>
 /// App-level representation of a failure with a typed classification.
 /// </summary>
 public sealed class OpenRomException : Exception
 {
+    public OpenRomException(OpenRomError error, string? details)
+        : base(details ?? error.ToString())
+    {
+        Error = error;
+        Details = details;
+    }
+
     /// <summary>
     /// Selects the dialog copy through the OpenRomErrorExtensions methods.
     /// </summary>

@@ -283,14 +283,14 @@ public sealed class HomeViewModel : ObservableObject
         }
         var err = conversion.Error ?? "Conversion failed";
         // Matches on message text, in order: tool prefixes first, then unsupported prefixes, then
-        // "denied" in any case. "Tool failed: access denied" therefore maps to ToolError. Anything
+        // "denied" in any case. "Tool failed: access denied" therefore maps to ToolFailed. Anything
         // else becomes ConversionFailed.
         throw new OpenRomException(
             err.StartsWith("Tool not found", StringComparison.Ordinal) || err.StartsWith("Tool failed", StringComparison.Ordinal)
-                ? OpenRomError.ToolError
+                ? OpenRomError.ToolFailed
                 : err.StartsWith("Cannot convert", StringComparison.Ordinal) ||
                   err.StartsWith("Unhandled conversion", StringComparison.Ordinal)
-                    ? OpenRomError.UnsupportedConversion
+                    ? OpenRomError.UnsupportedFormat
                     : err.Contains("denied", StringComparison.OrdinalIgnoreCase)
                         ? OpenRomError.PermissionDenied
                         : OpenRomError.ConversionFailed,

@@ -378,7 +378,7 @@ public partial class ToolsView : System.Windows.Controls.UserControl
 
                 // The callback is raised off the UI thread. BeginInvoke posts the update without
                 // making the worker wait.
-                var compressor = new Compressor(progressCallback: (_, pct) =>
+                var compressor = new Compressor(onProgress: (_, pct) =>
                     Dispatcher.BeginInvoke(() => item.Progress = pct));
 
                 // A false result leaves its reason in job.Error. An exception instead ends the
@@ -656,7 +656,7 @@ public partial class ToolsView : System.Windows.Controls.UserControl
             BinMergeResult result = await Task.Run(() => BinMerger.MergeBins(cue,
                 output.Length > 0 ? output : null,
                 // Only marshal to the UI thread when the rounded percentage changes.
-                progressCallback: pct =>
+                onProgress: pct =>
                 {
                     // The cast truncates, so 12.3 and 12.9 both give 12 and only the first is
                     // posted. lastShown is read and written only inside this callback.
@@ -744,7 +744,7 @@ public partial class ToolsView : System.Windows.Controls.UserControl
 
         bool ok = await Guard(async () =>
         {
-            string result = await Task.Run(() => HeaderRemover.RemoveHeader(rom, overrideSystem: null, backup));
+            string result = await Task.Run(() => HeaderRemover.RemoveHeader(rom, outputDir: null, backup));
             HeaderSuccess.Text = OpenRom.Gui.Services.Loc.Instance.Format(
                 "headerRemoverSuccess", ("filename", Path.GetFileName(result)));
         });
@@ -1060,7 +1060,7 @@ public partial class ToolsView : System.Windows.Controls.UserControl
                 buttons: new[]
                 {
                     new DialogButton("cancel", "Cancel"),
-                    new DialogButton("go", "Process Collection", IsPrimary: true),
+                    new DialogButton("go", "Process Collection", Primary: true),
                 });
             // Any answer other than "go" cancels.
             if (choice != "go")
