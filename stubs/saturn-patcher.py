@@ -70,7 +70,7 @@ def root_files(f):
         name = record[33:33 + record[32]]
         if record[25] & 2 or name in (b"\0", b"\1"):
             continue
-        files[name.decode("latin-1").split(";")[0]] = struct.unpack_from("<II", record, 2)
+        files[name.decode("latin-1").split(";")[0]] = (struct.unpack_from("<I", record, 2)[0], struct.unpack_from("<I", record, 10)[0])
     return files
 
 

@@ -14,7 +14,7 @@ public static partial class Detector
         [".cso"] = "CSO", [".zso"] = "ZSO", [".rvz"] = "RVZ", [".wia"] = "WIA",
         [".wbfs"] = "WBFS", [".wud"] = "WUD", [".wux"] = "WUX", [".wua"] = "WUA",
         [".nkit.iso"] = "NKIT", [".gcz"] = "GCZ", [".cci"] = "CCI",
-        [".zar"] = "ZAR", [".toc"] = "TOC",
+        [".zar"] = "ZAR", [".toc"] = "TOC", [".xiso"] = "XISO",
     };
 
     public static readonly IReadOnlyDictionary<string, string> PlatformMap = new Dictionary<string, string>
