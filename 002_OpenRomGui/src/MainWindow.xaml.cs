@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using OpenRom.Core;
@@ -31,6 +32,11 @@ public partial class MainWindow : Window
             ];
             return AppDialog.Show(title, msg, iconGlyph: null, buttons: buttons);
         };
+
+        // A dropped or browsed BIN stands for the disc set whose sheet names it.
+        _home.ResolveInput = path => Path.GetExtension(path).Equals(".bin", StringComparison.OrdinalIgnoreCase)
+            ? Detector.FindCueFor(path) ?? TocSheet.FindFor(path) ?? path
+            : path;
 
         _snackbarTimer.Tick += (_, _) =>
         {
