@@ -110,6 +110,20 @@ public sealed class DetectionTests : IDisposable
     }
 
     [Fact]
+    public void ADroppedBinFindsTheSheetThatNamesIt()
+    {
+        var inCue = _dir.Write("sets/Track 01.bin", Discs.Raw(Ps1Iso()));
+        var inToc = _dir.Write("sets/data.bin", Discs.Raw(Ps1Iso()));
+        var loose = _dir.Write("sets/loose.bin", Discs.Raw(Ps1Iso()));
+        var cue = _dir.Write("sets/Game.cue", "FILE \"Track 01.bin\" BINARY\n  TRACK 01 MODE1/2352\n    INDEX 01 00:00:00\n");
+        var toc = _dir.Write("sets/Game.toc", "CD_ROM\nTRACK MODE1_RAW\nDATAFILE \"data.bin\"\n");
+
+        Assert.Equal(cue, Detector.FindCueFor(inCue));
+        Assert.Equal((null, toc), (Detector.FindCueFor(inToc), TocSheet.FindFor(inToc)));
+        Assert.Equal((null, null), (Detector.FindCueFor(loose), TocSheet.FindFor(loose)));
+    }
+
+    [Fact]
     public void CommandPreviewFillsTheRouteTemplate()
     {
         Assert.Equal("chdman extractcd -i \"game.chd\" -o \"game.cue\"", Detector.GetCommandPreview("CHD", "BIN/CUE", "game.chd"));
