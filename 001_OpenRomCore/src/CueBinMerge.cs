@@ -52,7 +52,7 @@ public static partial class BinMerger
     /// <summary>
     /// Inverse of SectorsToMsf: "00:02:00" gives 150. Input without three numeric fields throws.
     /// </summary>
-    private static int MsfToSectors(string msf)
+    internal static int MsfToSectors(string msf)
     {
         var parts = msf.Split(':').Select(s => int.Parse(s, CultureInfo.InvariantCulture)).ToArray();
         return ((parts[0] * 60) + parts[1]) * 75 + parts[2];

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Globalization;
 using System.Numerics;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -126,11 +125,7 @@ public static partial class LossyAudio
     /// </summary>
     private static OrderedDictionary<string, List<AudioRange>> CueRanges(string cuePath)
     {
-        static long Start(CueTrack t) => t.Indexes.Count == 0 ? 0 : t.Indexes.Min(i =>
-        {
-            var p = i.Msf.Split(':').Select(s => long.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-            return ((p[0] * 60) + p[1]) * 75 + p[2];
-        }) * BlockBytes;
+        static long Start(CueTrack t) => t.Indexes.Count == 0 ? 0 : t.Indexes.Min(i => BinMerger.MsfToSectors(i.Msf)) * (long)BlockBytes;
 
         var files = new OrderedDictionary<string, List<AudioRange>>();
         foreach (var group in BinMerger.ParseCue(cuePath).Where(t => t.File is not null).GroupBy(t => t.File))
