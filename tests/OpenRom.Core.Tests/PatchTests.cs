@@ -55,6 +55,23 @@ public sealed class PatchTests : IDisposable
     }
 
     [Fact]
+    public void UpsReadsTheTerminatorOfAChangeInTheLastByte()
+    {
+        // At this size, a reader that stops before the hunk's terminator misreads the patch's tail.
+        var original = Original(0x1001);
+        var modified = (byte[])original.Clone();
+        modified[^1] ^= 0x5A;
+        var orig = _dir.Write("u/rom.bin", original);
+        var patch = _dir.PathOf("u/p.ups");
+        PatchBuilder.Build(orig, _dir.Write("u/mod.bin", modified), patch, "UPS");
+        File.Delete(PatchManifest.SidecarPath(patch));
+
+        RomPatcher.Apply(patch, orig, _dir.PathOf("u/out.bin"));
+
+        Assert.Equal(modified, File.ReadAllBytes(_dir.PathOf("u/out.bin")));
+    }
+
+    [Fact]
     public void ManifestRefusesAnotherRomUnlessChecksumsAreIgnored()
     {
         var orig = _dir.Write("m/rom.bin", Original());
@@ -114,7 +131,7 @@ public sealed class PatchTests : IDisposable
     }
 
     [Fact]
-    public void PpfChecksTheRomBlockUnlessIgnoredAndSkipsUndoDataAndFileId()
+    public void PpfOfEachVersionAppliesAndTheRomBlockIsCheckedUnlessIgnored()
     {
         var rom = Original(0x10000);
         var romPath = _dir.Write("ppf/game.bin", rom);
@@ -129,15 +146,19 @@ public sealed class PatchTests : IDisposable
         ppf2.AddRange([.. Le(rom.Length, 4), .. block, .. Le(0x20, 4), 1, 0x77,
             .. Discs.Text("@BEGIN_FILE_ID.DIZ"), .. Discs.Text("hi"), .. Discs.Text("@END_FILE_ID.DIZ"), .. Le(2, 4)]);
         var v2 = _dir.Write("ppf/v2.ppf", [.. ppf2]);
+        // PPF1: records follow the 56-byte header directly.
+        var v1 = _dir.Write("ppf/v1.ppf", [.. PpfHeader("PPF10", 0), .. Le(0x30, 4), 2, 0x11, 0x22]);
         ppf3[60] ^= 0xFF;
         var mismatch = _dir.Write("ppf/bad.ppf", [.. ppf3]);
 
         var report = RomPatcher.Apply(good, romPath, _dir.PathOf("ppf/out3.bin"));
         RomPatcher.Apply(v2, romPath, _dir.PathOf("ppf/out2.bin"));
+        RomPatcher.Apply(v1, romPath, _dir.PathOf("ppf/out1.bin"));
 
         Assert.Equal(("PPF3", "ROM data block"), (report.Format, report.Checks.Single().Label));
         Assert.Equal([.. rom[..0x10], 0xAB, 0xCD, .. rom[0x12..]], File.ReadAllBytes(_dir.PathOf("ppf/out3.bin")));
         Assert.Equal([.. rom[..0x20], 0x77, .. rom[0x21..]], File.ReadAllBytes(_dir.PathOf("ppf/out2.bin")));
+        Assert.Equal([.. rom[..0x30], 0x11, 0x22, .. rom[0x32..]], File.ReadAllBytes(_dir.PathOf("ppf/out1.bin")));
         Assert.Throws<PatchException>(() => RomPatcher.Apply(mismatch, romPath, _dir.PathOf("ppf/x.bin")));
         var ignored = RomPatcher.Apply(mismatch, romPath, _dir.PathOf("ppf/y.bin"), ignoreChecksum: true);
         Assert.Equal(CheckOutcome.Skipped, ignored.Checks.Single().Outcome);

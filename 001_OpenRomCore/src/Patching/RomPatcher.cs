@@ -256,11 +256,13 @@ public static partial class RomPatcher {
 				CopyFromRom(relative - outPos);
 				outPos = relative;
 			}
-			for (var i = relative; i < b; i++) {
+			for (var i = relative; ; i++) {
 				var x = patch[pos++];
 				++relative;
 				if (x == 0)
 					break;
+				if (i >= b)
+					continue;
 				byte srcByte = 0, patchByte = x;
 				if (i < a) {
 					srcByte = romCursor < rom.Length ? rom[romCursor] : (byte)0;
