@@ -29,7 +29,7 @@ public static partial class BinMerger
     /// <summary>
     /// Only BINARY entries are recognised. The patterns match anywhere in the trimmed line.
     /// </summary>
-    [GeneratedRegex(@"FILE\s+[""']?([^""']+)[""']?\s+BINARY", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"FILE\s+(?:""(?<name>[^""]+)""|'(?<name>[^']+)'|(?<name>\S+))\s+BINARY", RegexOptions.IgnoreCase)]
     private static partial Regex FileRegex();
 
     [GeneratedRegex(@"TRACK\s+(\d+)\s+([^\s]+)", RegexOptions.IgnoreCase)]
@@ -91,7 +91,7 @@ public static partial class BinMerger
             var fileMatch = FileRegex().Match(line);
             if (fileMatch.Success)
             {
-                currentFile = Path.Combine(cueDir, fileMatch.Groups[1].Value);
+                currentFile = Path.Combine(cueDir, fileMatch.Groups["name"].Value);
                 continue;
             }
 

@@ -111,7 +111,7 @@ public static partial class Detector
         ["ZSO->ISO"] = "maxcso --decompress \"{in}\" -o \"{out}\"",
         ["ECM->ISO"] = "unecm \"{in}\" \"{out}\"",
         ["ECM->BIN"] = "unecm \"{in}\" \"{out}\"",
-        ["XISO->Files"] = "extract-xiso -x \"{in}\" -d \"{out}\"",
+        ["XISO->FILES"] = "extract-xiso -x \"{in}\" -d \"{out}\"",
         ["RVZ->ISO"] = "nodtool convert \"{in}\" \"{out}\"",
         ["WIA->ISO"] = "nodtool convert \"{in}\" \"{out}\"",
         ["WBFS->ISO"] = "nodtool convert \"{in}\" \"{out}\"",
@@ -180,7 +180,8 @@ public static partial class Detector
         return tpl.Replace("{in}", filename)
                   .Replace("{out}", outName)
                   .Replace("{cue}", outCue)
-                  .Replace("{out_cue}", outCue);
+                  .Replace("{out_cue}", outCue)
+                  .Replace("{outdir}", Path.GetDirectoryName(outName) is { Length: > 0 } dir ? dir : ".");
     }
 
     // ============== DETECTION ============================================
@@ -204,6 +205,7 @@ public static partial class Detector
         // sheet's own length.
         if (fmt == "CUE") size = CueImageSize(filepath) ?? size;
         if (fmt == "TOC") size = TocImageSize(filepath) ?? size;
+        if (fmt == "GDI") size = GdiImageSize(filepath) ?? size;
 
         var dataTracks = LocateDataTracks(filepath, fmt);
         var (dataFile, dataStart) = dataTracks[0];
@@ -757,6 +759,17 @@ public static partial class Detector
             var files = TocSheet.Parse(tocPath).Select(t => t.File).OfType<string>()
                                 .Distinct(StringComparer.OrdinalIgnoreCase).Where(File.Exists).ToList();
             return files.Count == 0 ? null : files.Sum(f => new FileInfo(f).Length);
+        }
+        catch { return null; }
+    }
+
+    private static long? GdiImageSize(string gdiPath)
+    {
+        try
+        {
+            var tracks = GdiReader.ParseGdi(gdiPath).Where(t => File.Exists(t.FileName))
+                                  .DistinctBy(t => t.FileName, StringComparer.OrdinalIgnoreCase).ToList();
+            return tracks.Count == 0 ? null : tracks.Sum(t => t.FileSize);
         }
         catch { return null; }
     }

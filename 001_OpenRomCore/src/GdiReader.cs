@@ -52,7 +52,8 @@ public static class GdiReader
             var parts = line.Trim().Split(Whitespace,
                 StringSplitOptions.RemoveEmptyEntries);
             // Lines with fewer than five tokens or a non-integer in the first four are skipped,
-            // not treated as errors. Only the fifth token is used as the file name.
+            // not treated as errors. The fifth token is the file name; a quoted one runs to its
+            // closing quote, spaces included.
             if (parts.Length < 5)
                 continue;
             if (!TryParseInt(parts[0], out int num)
@@ -62,6 +63,13 @@ public static class GdiReader
                 continue;
 
             string fname = parts[4];
+            if (fname[0] is '"' or '\'')
+            {
+                int open = line.IndexOf(fname[0]);
+                int close = line.IndexOf(fname[0], open + 1);
+                if (close > open)
+                    fname = line[open..(close + 1)];
+            }
             // Quotes are stripped only when both ends carry the same kind. A lone or mismatched
             // quote stays in the name.
             if (fname.Length >= 2

@@ -17,8 +17,8 @@ public sealed class DetectionTests : IDisposable
         var iso = Ps2Iso();
         var bin = Discs.Raw(Ps1Iso());
         _dir.Write("queue/game.iso", iso);
-        _dir.Write("queue/disc.bin", bin);
-        _dir.Write("queue/disc.cue", "FILE \"disc.bin\" BINARY\n  TRACK 01 MODE1/2352\n    INDEX 01 00:00:00\n");
+        _dir.Write("queue/Hawk's disc.bin", bin);
+        _dir.Write("queue/Hawk's disc.cue", "FILE \"Hawk's disc.bin\" BINARY\n  TRACK 01 MODE1/2352\n    INDEX 01 00:00:00\n");
         _dir.Write("queue/notes.txt", "not a disc");
 
         var results = Detector.DetectFolder(folder).ToDictionary(r => r.FileName!);
@@ -26,16 +26,9 @@ public sealed class DetectionTests : IDisposable
         Assert.Equal(3, results.Count);
         Assert.Equal(("ISO", "PS2", (long)iso.Length), (results["game.iso"].Format, results["game.iso"].Platform, results["game.iso"].SizeBytes));
         Assert.Equal("64.0 KB", results["game.iso"].SizeStr);
-        Assert.Equal(("CUE", "PS1", (long)bin.Length), (results["disc.cue"].Format, results["disc.cue"].Platform, results["disc.cue"].SizeBytes));
-        Assert.Equal(Path.Combine(folder, "disc.cue"), results["disc.bin"].PairedCue);
+        Assert.Equal(("CUE", "PS1", (long)bin.Length), (results["Hawk's disc.cue"].Format, results["Hawk's disc.cue"].Platform, results["Hawk's disc.cue"].SizeBytes));
+        Assert.Equal(Path.Combine(folder, "Hawk's disc.cue"), results["Hawk's disc.bin"].PairedCue);
         Assert.Equal(["CHD", "CSO", "ECM", "XISO", "RVZ", "NKIT"], results["game.iso"].ValidTargets);
-    }
-
-    [Fact]
-    public void SystemCnfTellsPlayStationOneFromTwo()
-    {
-        Assert.Equal("PS1", Detector.DetectFile(_dir.Write("ps1.iso", Ps1Iso())).Platform);
-        Assert.Equal("PS2", Detector.DetectFile(_dir.Write("ps2.iso", Ps2Iso())).Platform);
     }
 
     [Fact]
@@ -128,6 +121,8 @@ public sealed class DetectionTests : IDisposable
     {
         Assert.Equal("chdman extractcd -i \"game.chd\" -o \"game.cue\"", Detector.GetCommandPreview("CHD", "BIN/CUE", "game.chd"));
         Assert.Equal("chdman createcd -i \"game.cue\" -o \"game.chd\"", Detector.GetCommandPreview("bin", "chd", "game.bin"));
+        Assert.Equal("extract-xiso -x \"game.xiso\" -d \"game.files\"", Detector.GetCommandPreview("XISO", "Files", "game.xiso"));
+        Assert.Equal("xgdtool --xiso \"box/game.cci\" \"box\"", Detector.GetCommandPreview("CCI", "ISO", "box/game.cci"));
         Assert.Equal("GCZ -> WUA", Detector.GetCommandPreview("GCZ", "WUA"));
     }
 }

@@ -68,19 +68,20 @@ public sealed class DreamcastTests : IDisposable
     }
 
     [Fact]
-    public void GdiTracksAreListedAndIpBinComesFromTheHighDensityTrack()
+    public void GdiTracksAreListedSizedAndIpBinComesFromTheHighDensityTrack()
     {
         var raw = new byte[2352 * 2];
         IpBin().CopyTo(raw, 16);
         _dir.Write("gdi/track01.bin", new byte[2352]);
-        _dir.Write("gdi/track03.bin", raw);
-        var gdi = _dir.Write("gdi/game.gdi", "3\n1 0 4 2352 track01.bin 0\n2 450 0 2352 \"track02.raw\" 0\n3 45000 4 2352 track03.bin 0\n");
+        _dir.Write("gdi/Game (Track 3).bin", raw);
+        var gdi = _dir.Write("gdi/game.gdi", "3\n1 0 4 2352 track01.bin 0\n2 450 0 2352 \"track02.raw\" 0\n3 45000 4 2352 \"Game (Track 3).bin\" 0\n");
 
         var tracks = GdiReader.ParseGdi(gdi);
 
         Assert.Equal([(1, 0, true, 2352L), (2, 450, false, 0L), (3, 45000, true, 4704L)],
             tracks.Select(t => (t.Number, t.Lba, t.IsData, t.FileSize)));
-        Assert.Equal("track02.raw", Path.GetFileName(tracks[1].FileName));
+        Assert.Equal(("track02.raw", "Game (Track 3).bin"), (Path.GetFileName(tracks[1].FileName), Path.GetFileName(tracks[2].FileName)));
         Assert.Equal(IpBin(), GdiReader.ExtractIpBinFromGdi(gdi));
+        Assert.Equal(2352 + 4704, Detector.DetectFile(gdi).SizeBytes);
     }
 }
