@@ -110,7 +110,7 @@ public static partial class ChdInspector
                         // Skips the previous track's frames that share the first extracted hunk.
                         // With 8 frames per hunk and a track at frame 1004, extraction starts at
                         // hunk 125 and skips 4 frames.
-                        StripSubcode(raw, bin, (int)(trackFrame % framesPerHunk));
+                        StripSubcode(raw, bin, (int)(trackFrame % framesPerHunk), type is "MODE1" or "MODE2_FORM1" ? 2048 : SectorSize);
                         // The offset is 0 because the stripped BIN starts at the track's first
                         // sector.
                         dataExtracts.Add((bin, 0));
@@ -131,7 +131,7 @@ public static partial class ChdInspector
                 }
 
                 var bin = Path.ChangeExtension(raw, ".bin");
-                StripSubcode(raw, bin, 0);
+                StripSubcode(raw, bin, 0, SectorSize);
                 dataExtracts.Add((bin, 0));
             }
 
@@ -193,10 +193,10 @@ public static partial class ChdInspector
     }
 
     /// <summary>
-    /// Keeps the 2352-byte sector of each frame and drops the subcode. Stops once SampleBytes are
-    /// written or no complete frame is left.
+    /// Keeps the first sectorSize bytes of each frame (2352 for raw tracks, 2048 for cooked ones)
+    /// and drops the rest. Stops once SampleBytes are written or no complete frame is left.
     /// </summary>
-    private static void StripSubcode(string rawPath, string binPath, int skipFrames)
+    private static void StripSubcode(string rawPath, string binPath, int skipFrames, int sectorSize)
     {
         using var raw = File.OpenRead(rawPath);
         using var bin = File.Create(binPath);
@@ -205,7 +205,7 @@ public static partial class ChdInspector
         var buffer = new byte[FrameSize];
         while (bin.Length < SampleBytes && raw.ReadAtLeast(buffer, FrameSize, throwOnEndOfStream: false) == FrameSize)
         {
-            bin.Write(buffer, 0, SectorSize);
+            bin.Write(buffer, 0, sectorSize);
         }
     }
 }

@@ -128,6 +128,8 @@ public static partial class LossyAudio
         static long Start(CueTrack t) => t.Indexes.Count == 0 ? 0 : t.Indexes.Min(i => BinMerger.MsfToSectors(i.Msf)) * (long)BlockBytes;
 
         var files = new OrderedDictionary<string, List<AudioRange>>();
+        // A FILE of another kind than BINARY (WAVE, MOTOROLA) is not read here; such a sheet stays lossless.
+        if (File.ReadLines(cuePath).Any(l => FileLineRegex().IsMatch(l) && !l.TrimEnd().EndsWith("BINARY", StringComparison.OrdinalIgnoreCase))) return files;
         foreach (var group in BinMerger.ParseCue(cuePath).Where(t => t.File is not null).GroupBy(t => t.File))
         {
             var tracks = group.ToList();
@@ -140,14 +142,14 @@ public static partial class LossyAudio
         return files;
     }
 
-    /// <summary>Each file of a TOC sheet with its audio ranges; SWAP marks big-endian samples.</summary>
+    /// <summary>Each file of a TOC sheet with its audio ranges; samples are big-endian unless SWAP is given.</summary>
     private static OrderedDictionary<string, List<AudioRange>> TocRanges(string tocPath)
     {
         var files = new OrderedDictionary<string, List<AudioRange>>();
         foreach (var group in TocSheet.Parse(tocPath).GroupBy(t => t.File))
         {
             files[group.Key] = group.Where(t => t.IsAudio)
-                .Select(t => new AudioRange(t.Offset, t.Frames is { } f ? t.Offset + f * BlockBytes : long.MaxValue, t.Swap))
+                .Select(t => new AudioRange(t.Offset, t.Frames is { } f ? t.Offset + f * BlockBytes : long.MaxValue, !t.Swap))
                 .ToList();
         }
         return files;

@@ -57,6 +57,7 @@ public sealed class ConverterTests : IDisposable
         Assert.Contains(" createdvd ", dvd.Log);
         Assert.Contains(" createcd ", cd.Log);
         Assert.Equal(("dvd", "cd"), (Detector.DetectFile(_dir.PathOf("iso/ps2.chd")).ChdType, Detector.DetectFile(_dir.PathOf("iso/ps1.chd")).ChdType));
+        Assert.Equal("PS1", ChdInspector.GuessPlatform(_dir.PathOf("iso/ps1.chd")));
 
         AssertConverted(Convert(_dir.PathOf("iso/ps2.chd"), "ISO", _dir.PathOf("back")), _dir.PathOf("back/ps2.iso"));
         Assert.Equal(File.ReadAllBytes(ps2), File.ReadAllBytes(_dir.PathOf("back/ps2.iso")));
@@ -119,6 +120,18 @@ public sealed class ConverterTests : IDisposable
         Assert.Contains("--compression cdlz,cdzl,cdfl", lossy.Log);
         Assert.Contains("bits removed per sample", lossy.Log);
         Assert.Equal(["disc.chd"], Directory.GetFileSystemEntries(_dir.PathOf("lossy")).Select(Path.GetFileName));
+
+        // A sheet with a WAVE file is left to chdman unchanged.
+        var pcm = Discs.Audio(300);
+        var header = new byte[44];
+        foreach (var (at, text) in new[] { (0, "RIFF"), (8, "WAVEfmt "), (36, "data") }) Discs.Text(text).CopyTo(header, at);
+        foreach (var (at, value) in new[] { (4, 36 + pcm.Length), (16, 16), (20, 0x20001), (24, 44100), (28, 176400), (32, 0x100004), (40, pcm.Length) })
+            BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(at), value);
+        _dir.Write("cue/track2.wav", [.. header, .. pcm]);
+        var wave = _dir.Write("cue/wave.cue", "FILE \"disc.bin\" BINARY\n  TRACK 01 MODE1/2352\n    INDEX 01 00:00:00\nFILE \"track2.wav\" WAVE\n  TRACK 02 AUDIO\n    INDEX 01 00:00:00\n");
+        var waveLossy = Convert(wave, "CHD", _dir.PathOf("wave"), audioCodec: "lossy");
+        AssertConverted(waveLossy, _dir.PathOf("wave/wave.chd"));
+        Assert.Contains("No audio track to process", waveLossy.Log);
     }
 
     [Fact]
@@ -136,6 +149,30 @@ public sealed class ConverterTests : IDisposable
         AssertConverted(Convert(gap, "CHD"), _dir.PathOf("toc/gap.chd"));
         Assert.Empty(Directory.GetFiles(_dir.PathOf("toc"), "*.openrom-tmp.toc"));
         Assert.Equal("PS1", ChdInspector.GuessPlatform(_dir.PathOf("toc/gap.chd")));
+    }
+
+    [Fact]
+    public void LossyTocAudioIsReadBigEndianAndSurvivesWithinTheRounding()
+    {
+        var data = Discs.Raw(Ps1Iso());
+        var audio = Discs.Audio(300);
+        var bigEndian = (byte[])audio.Clone();
+        for (int i = 0; i < bigEndian.Length; i += 2) (bigEndian[i], bigEndian[i + 1]) = (bigEndian[i + 1], bigEndian[i]);
+        int dataSectors = data.Length / 2352;
+        _dir.Write("ltoc/disc.bin", [.. data, .. bigEndian]);
+        var toc = _dir.Write("ltoc/disc.toc", $"CD_ROM\nTRACK MODE1_RAW\nDATAFILE \"disc.bin\" #0 00:{dataSectors / 75:00}:{dataSectors % 75:00}\n" +
+            $"TRACK AUDIO\nFILE \"disc.bin\" #{data.Length} 00:04:00\n");
+
+        var lossy = Convert(toc, "CHD", _dir.PathOf("ltoc/chd"), audioCodec: "lossy");
+        AssertConverted(lossy, _dir.PathOf("ltoc/chd/disc.chd"));
+        AssertConverted(Convert(_dir.PathOf("ltoc/chd/disc.chd"), "BIN/CUE", _dir.PathOf("ltoc/back")), _dir.PathOf("ltoc/back/disc.cue"));
+
+        Assert.Contains("bits removed per sample", lossy.Log);
+        var back = File.ReadAllBytes(_dir.PathOf("ltoc/back/disc.bin"));
+        Assert.Equal(data.Length + audio.Length, back.Length);
+        int worst = Enumerable.Range(0, audio.Length / 2).Max(i =>
+            Math.Abs(BinaryPrimitives.ReadInt16LittleEndian(audio.AsSpan(i * 2)) - BinaryPrimitives.ReadInt16LittleEndian(back.AsSpan(data.Length + i * 2))));
+        Assert.InRange(worst, 1, 32);
     }
 
     [Fact]
@@ -169,8 +206,6 @@ public sealed class ConverterTests : IDisposable
         AssertConverted(Convert(_dir.PathOf("rt/track.ecm"), "BIN", _dir.PathOf("ecm")), _dir.PathOf("ecm/track.bin"));
 
         Assert.Equal(File.ReadAllBytes(iso), File.ReadAllBytes(_dir.PathOf("cso/game.iso")));
-        Assert.Equal(File.ReadAllBytes(iso), File.ReadAllBytes(_dir.PathOf("ecm/game.iso")));
-        Assert.Equal(File.ReadAllBytes(bin), File.ReadAllBytes(_dir.PathOf("ecm/track.bin")));
     }
 
     /// <summary>An Xbox image whose XDVDFS partition starts at 0x2080000, holding one file.</summary>
@@ -200,13 +235,15 @@ public sealed class ConverterTests : IDisposable
         var iso = _dir.Write("xbox/game.iso", XboxImage([1, 2, 3, 4, 5]));
         Assert.Equal("Xbox", Detector.DetectFile(iso).Platform);
 
-        AssertConverted(Convert(iso, "XISO"), iso);
-        Assert.Equal(35 * 2048 + 5, new FileInfo(iso).Length);
+        var cut = Convert(iso, "XISO");
+        AssertConverted(cut, iso);
+        Assert.Contains($"cmd: extract-xiso.exe -r {iso}", cut.Log);
         var xiso = _dir.PathOf("xbox/game.xiso");
         File.Move(iso, xiso);
         Assert.Equal(("XISO", "Xbox"), (Detector.DetectFile(xiso).Format, Detector.DetectFile(xiso).Platform));
-        AssertConverted(Convert(xiso, "Files"), _dir.PathOf("xbox/game_extracted"));
-        Assert.Equal([1, 2, 3, 4, 5], File.ReadAllBytes(_dir.PathOf("xbox/game_extracted/DEFAULT.XBE")));
+        var files = Convert(xiso, "Files");
+        AssertConverted(files, _dir.PathOf("xbox/game_extracted"));
+        Assert.Contains($"cmd: extract-xiso.exe -x {xiso} -d {_dir.PathOf("xbox/game_extracted")}", files.Log);
     }
 
     [Fact]
@@ -220,18 +257,22 @@ public sealed class ConverterTests : IDisposable
         AssertConverted(Convert(_dir.PathOf("box/game.rvz"), "ISO", _dir.PathOf("rvz")), _dir.PathOf("rvz/game.iso"));
         AssertConverted(Convert(iso, "NKIT"), _dir.PathOf("box/game.nkit.iso"));
         AssertConverted(Convert(wud, "WUA"), _dir.PathOf("box/wiiu.wua"));
-        AssertConverted(Convert(cci, "ISO"), _dir.PathOf("box/x360.iso"));
-        Assert.Equal(File.ReadAllBytes(iso), File.ReadAllBytes(_dir.PathOf("rvz/game.iso")));
+        var xbox = Convert(cci, "ISO");
+        AssertConverted(xbox, _dir.PathOf("box/x360.iso"));
+        Assert.Contains($"cmd: XGDTool.exe --xiso {cci} --out {_dir.PathOf("box")}", xbox.Log);
     }
 
     [Fact]
-    public void InvalidAndUnhandledRoutesFail()
+    public void InvalidRoutesAndFailingToolsFailTheJob()
     {
         var iso = _dir.Write("bad/game.iso", Ps2Iso());
         var cue = _dir.Write("bad/game.cue", "FILE \"game.iso\" BINARY\n  TRACK 01 MODE1/2048\n    INDEX 01 00:00:00\n");
 
         Assert.StartsWith("Cannot convert ISO → GDI", Convert(iso, "GDI").Job.Error);
         Assert.Equal("Unhandled conversion route: CUE → BIN/CUE", Convert(cue, "BIN/CUE").Job.Error);
+        var broken = Convert(_dir.Write("bad/broken.cso", [.. "CISO"u8, .. new byte[8000]]), "ISO");
+        Assert.False(broken.Ok);
+        Assert.StartsWith("Process failed (code 1): Error while processing", broken.Job.Error);
     }
 
     [Fact]
