@@ -15,6 +15,18 @@ public partial class MainWindow : Window
     private readonly System.Windows.Threading.DispatcherTimer _snackbarTimer =
         new() { Interval = TimeSpan.FromSeconds(3.5) };
 
+    /// <summary>The .gdi in the same folder whose tracks name this file, or null.</summary>
+    private static string? FindGdiFor(string path)
+    {
+        try
+        {
+            var full = Path.GetFullPath(path);
+            return Directory.EnumerateFiles(Path.GetDirectoryName(full)!, "*.gdi").FirstOrDefault(gdi =>
+                GdiReader.ParseGdi(gdi).Any(t => string.Equals(t.FileName, full, StringComparison.OrdinalIgnoreCase)));
+        }
+        catch { return null; }
+    }
+
     public MainWindow()
     {
         InitializeComponent();
@@ -33,10 +45,11 @@ public partial class MainWindow : Window
             return AppDialog.Show(title, msg, iconGlyph: null, buttons: buttons);
         };
 
-        // A dropped or browsed BIN stands for the disc set whose sheet names it.
-        _home.ResolveInput = path => Path.GetExtension(path).Equals(".bin", StringComparison.OrdinalIgnoreCase)
-            ? Detector.FindCueFor(path) ?? TocSheet.FindFor(path) ?? path
-            : path;
+        // A dropped or browsed track stands for the disc set whose sheet names it: a BIN's cue or
+        // toc, or any track's gdi.
+        _home.ResolveInput = path => (Path.GetExtension(path).Equals(".bin", StringComparison.OrdinalIgnoreCase)
+            ? Detector.FindCueFor(path) ?? TocSheet.FindFor(path)
+            : null) ?? FindGdiFor(path) ?? path;
 
         _snackbarTimer.Tick += (_, _) =>
         {

@@ -112,6 +112,7 @@ public sealed class HomeViewModel : ObservableObject
         result.FileName = Path.GetFileName(path);
         var job = new JobItem(result);
         if (SelectTarget != null) job.TargetFormat = SelectTarget(job);
+        job.EstimatedOutputSize = JobItem.EstimateSize(result.SizeBytes, job.TargetFormat, Prefs.GetString("default_compression") ?? "Normal");
         Jobs.Add(job);
         // Not awaited; the job appears in the queue before this lookup finishes.
         _ = job.CheckRetroAchievementsAsync();
