@@ -322,7 +322,7 @@ public static partial class Detector
     private static ReadOnlySpan<byte> Ps2Magic      => "PLAYSTATION"u8;
     private static ReadOnlySpan<byte> Ps1Magic      => "PlayStation"u8;
     private static ReadOnlySpan<byte> ThreeDoMagic  => new byte[] { 1, 90, 90, 90, 90, 90, 1 };
-    private static ReadOnlySpan<byte> SectorSync    => new byte[] { 0, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 0 };
+    internal static ReadOnlySpan<byte> SectorSync   => new byte[] { 0, 255, 255, 255, 255, 255, 255, 255, 255, 255, 255, 0 };
     private static ReadOnlySpan<byte> CdiMagic      => "CD-I "u8;
     private static ReadOnlySpan<byte> PcFxMagic     => "PC-FX:Hu_CD-ROM"u8;
     private static ReadOnlySpan<byte> DreamcastMagic => "SEGA SEGAKATANA"u8;

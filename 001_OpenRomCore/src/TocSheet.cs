@@ -140,14 +140,13 @@ public static partial class TocSheet
     /// </summary>
     internal static long? SectorAddress(string file, long offset)
     {
-        ReadOnlySpan<byte> sync = [0x00, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x00];
         try
         {
             using var fs = File.OpenRead(file);
             var header = new byte[15];
             fs.Position = offset;
             if (fs.ReadAtLeast(header, header.Length, throwOnEndOfStream: false) < header.Length
-                || !header.AsSpan(0, 12).SequenceEqual(sync))
+                || !header.AsSpan(0, 12).SequenceEqual(Detector.SectorSync))
                 return null;
             return (BcdToInt(header[12]) * 60L + BcdToInt(header[13])) * 75 + BcdToInt(header[14]) - 150;
         }
