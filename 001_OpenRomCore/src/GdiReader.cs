@@ -101,6 +101,22 @@ public static class GdiReader
         return tracks;
     }
 
+    /// <summary>The .gdi in the same directory whose tracks name this file, or null.</summary>
+    public static string? FindFor(string trackPath)
+    {
+        try
+        {
+            string track = Path.GetFullPath(trackPath);
+            return Directory.EnumerateFiles(Path.GetDirectoryName(track)!, "*.gdi")
+                .FirstOrDefault(gdi => ParseGdi(gdi).Any(t =>
+                    string.Equals(t.FileName, track, StringComparison.OrdinalIgnoreCase)));
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
     private static bool TryParseInt(string text, out int value) =>
         int.TryParse(text, System.Globalization.NumberStyles.Integer,
             System.Globalization.CultureInfo.InvariantCulture, out value);

@@ -15,18 +15,6 @@ public partial class MainWindow : Window
     private readonly System.Windows.Threading.DispatcherTimer _snackbarTimer =
         new() { Interval = TimeSpan.FromSeconds(3.5) };
 
-    /// <summary>The .gdi in the same folder whose tracks name this file, or null.</summary>
-    private static string? FindGdiFor(string path)
-    {
-        try
-        {
-            var full = Path.GetFullPath(path);
-            return Directory.EnumerateFiles(Path.GetDirectoryName(full)!, "*.gdi").FirstOrDefault(gdi =>
-                GdiReader.ParseGdi(gdi).Any(t => string.Equals(t.FileName, full, StringComparison.OrdinalIgnoreCase)));
-        }
-        catch { return null; }
-    }
-
     public MainWindow()
     {
         InitializeComponent();
@@ -49,7 +37,7 @@ public partial class MainWindow : Window
         // toc, or any track's gdi.
         _home.ResolveInput = path => (Path.GetExtension(path).Equals(".bin", StringComparison.OrdinalIgnoreCase)
             ? Detector.FindCueFor(path) ?? TocSheet.FindFor(path)
-            : null) ?? FindGdiFor(path) ?? path;
+            : null) ?? GdiReader.FindFor(path) ?? path;
 
         _snackbarTimer.Tick += (_, _) =>
         {

@@ -103,17 +103,20 @@ public sealed class DetectionTests : IDisposable
     }
 
     [Fact]
-    public void ADroppedBinFindsTheSheetThatNamesIt()
+    public void ADroppedTrackFindsTheSheetThatNamesIt()
     {
         var inCue = _dir.Write("sets/Track 01.bin", Discs.Raw(Ps1Iso()));
         var inToc = _dir.Write("sets/data.bin", Discs.Raw(Ps1Iso()));
         var loose = _dir.Write("sets/loose.bin", Discs.Raw(Ps1Iso()));
         var cue = _dir.Write("sets/Game.cue", "FILE \"Track 01.bin\" BINARY\n  TRACK 01 MODE1/2352\n    INDEX 01 00:00:00\n");
         var toc = _dir.Write("sets/Game.toc", "CD_ROM\nTRACK MODE1_RAW\nDATAFILE \"data.bin\"\n");
+        var inGdi = _dir.Write("sets/track02.raw", Discs.Audio(1));
+        var gdi = _dir.Write("sets/Game.gdi", "1\n1 0 0 2352 track02.raw 0\n");
 
         Assert.Equal(cue, Detector.FindCueFor(inCue));
         Assert.Equal((null, toc), (Detector.FindCueFor(inToc), TocSheet.FindFor(inToc)));
-        Assert.Equal((null, null), (Detector.FindCueFor(loose), TocSheet.FindFor(loose)));
+        Assert.Equal(gdi, GdiReader.FindFor(inGdi));
+        Assert.Equal((null, null, null), (Detector.FindCueFor(loose), TocSheet.FindFor(loose), GdiReader.FindFor(loose)));
     }
 
     [Fact]
