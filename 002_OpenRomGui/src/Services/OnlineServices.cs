@@ -17,6 +17,15 @@ public static class OnlineServices
     private const string RaBaseUrl = "https://retroachievements.org/API";
 
     /// <summary>
+    /// Each replaces its address when set, read at every request, so a stand-in server can answer.
+    /// </summary>
+    public const string RaApiVariable = "OPENROM_RA_API";
+    public const string UpdateApiVariable = "OPENROM_UPDATE_API";
+
+    private static string Address(string variable, string fallback) =>
+        Environment.GetEnvironmentVariable(variable) is { Length: > 0 } address ? address : fallback;
+
+    /// <summary>
     /// One client serves both the update check and the RetroAchievements lookup, so its default
     /// headers go out with every request.
     /// </summary>
@@ -39,7 +48,7 @@ public static class OnlineServices
     {
         try
         {
-            using var response = await Http.GetAsync(RepoApi);
+            using var response = await Http.GetAsync(Address(UpdateApiVariable, RepoApi));
             if (!response.IsSuccessStatusCode)
                 return new UpdateCheckResult(false, null, null, $"GitHub API returned {(int)response.StatusCode}");
 
@@ -107,7 +116,7 @@ public static class OnlineServices
 
         try
         {
-            var url = $"{RaBaseUrl}/API_GetGameInfoByMD5.php" +
+            var url = $"{Address(RaApiVariable, RaBaseUrl)}/API_GetGameInfoByMD5.php" +
                       $"?z={Uri.EscapeDataString(username)}&y={Uri.EscapeDataString(apiKey)}&m={hash}";
 
             using var response = await Http.GetAsync(url);
