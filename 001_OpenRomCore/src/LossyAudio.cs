@@ -30,7 +30,7 @@ public static partial class LossyAudio
 
     private sealed record AudioRange(long Start, long End, bool BigEndian);
 
-    [GeneratedRegex(@"^(\s*(?:FILE|DATAFILE|AUDIOFILE)\s+)(?:""([^""]+)""|'([^']+)'|(\S+))", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^(\s*(?:FILE|DATAFILE|AUDIOFILE)\s+)(?:""(?<name>[^""]+)""|'(?<name>[^']+)'|(?<name>\S+))", RegexOptions.IgnoreCase)]
     private static partial Regex FileLineRegex();
 
     /// <summary>
@@ -79,7 +79,7 @@ public static partial class LossyAudio
 
         var sheetOut = Path.Combine(workDirectory, Path.GetFileName(sheetPath));
         var lines = File.ReadAllLines(sheetPath, Encoding.Latin1).Select(line => FileLineRegex().Replace(line, m =>
-            $"{m.Groups[1].Value}\"{Path.GetFileName(m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Success ? m.Groups[3].Value : m.Groups[4].Value)}\""));
+            $"{m.Groups[1].Value}\"{Path.GetFileName(m.Groups["name"].Value)}\""));
         File.WriteAllLines(sheetOut, lines, Encoding.Latin1);
         progress?.Invoke(100);
 
