@@ -683,7 +683,7 @@ public sealed partial class Converter
         {
             ["Normal"] = "cdlz",
             ["High"] = "cdzs,cdlz",
-            ["Max"] = "cdlz,cdzs,flac"
+            ["Max"] = "cdlz,cdzs,cdfl"
         };
 
     public static readonly IReadOnlyDictionary<string, string> ChdDvdCompression =

@@ -156,10 +156,13 @@ public static partial class BinMerger
         var mergedBinPath = Path.Combine(targetDir, mergedBinName);
         var mergedCuePath = Path.Combine(targetDir, baseName + "_merged.cue");
 
-        // Used only for the progress percentage.
-        long totalBytes = tracks.Sum(track => new FileInfo(track.File).Length);
+        // Used only for the progress percentage. Tracks that share a FILE line count its bytes once.
+        long totalBytes = tracks.Where((track, i) => i == 0 || track.File != tracks[i - 1].File)
+            .Sum(track => new FileInfo(track.File).Length);
         long processedBytes = 0;
         var accumulatedSectors = 0;
+        var fileStartSectors = 0;
+        string? previousFile = null;
         var cueContent = new StringBuilder();
         cueContent.Append($"FILE \"{mergedBinName}\" BINARY\n");
 
@@ -170,18 +173,23 @@ public static partial class BinMerger
             foreach (var track in tracks)
             {
                 var srcFile = track.File!;
+                // Several TRACKs under one FILE line share its bytes: the file is copied, and its
+                // sectors counted, only for the first of them.
+                var newFile = srcFile != previousFile;
+                previousFile = srcFile;
                 var trackSize = new FileInfo(srcFile).Length;
                 var sectorSize = GetSectorSize(track.Mode);
                 // A partial trailing sector is dropped from the offset count.
-                var trackSectors = (int)(trackSize / sectorSize);
+                var trackSectors = newFile ? (int)(trackSize / sectorSize) : 0;
+                if (newFile) fileStartSectors = accumulatedSectors;
 
                 // Source INDEX times are relative to each track's own file, so they are shifted by
                 // the sectors of all preceding files. For example, a 1,058,400-byte MODE2/2352
                 // first file is 450 sectors, so the next track's INDEX 01 00:00:00 becomes
                 // 00:06:00. A track without indexes gets a single INDEX 01 at its start.
                 var newIndexes = track.Indexes.Count > 0
-                    ? track.Indexes.Select(index => index with { Msf = SectorsToMsf(accumulatedSectors + MsfToSectors(index.Msf)) }).ToList()
-                    : [new CueTrackIndex(1, SectorsToMsf(accumulatedSectors))];
+                    ? track.Indexes.Select(index => index with { Msf = SectorsToMsf(fileStartSectors + MsfToSectors(index.Msf)) }).ToList()
+                    : [new CueTrackIndex(1, SectorsToMsf(fileStartSectors))];
 
                 cueContent.Append($"  TRACK {track.TrackNumber:D2} {track.Mode}\n");
                 foreach (var index in newIndexes)
@@ -192,6 +200,7 @@ public static partial class BinMerger
                 // Advanced only after this track's indexes are written, so they use the offset
                 // where its file begins.
                 accumulatedSectors += trackSectors;
+                if (!newFile) continue;
 
                 using var inputStream = File.OpenRead(srcFile);
                 int read;

@@ -532,7 +532,8 @@ public static partial class Detector
             }
 
             // The version is big-endian at byte 12. Version 5 needs 64 bytes for the hunk size at
-            // byte 60; version 4 needs 108 bytes and uses bit 1 of the flags at byte 16.
+            // byte 60; version 4 needs 108 bytes and has its hunk size at byte 44, a whole number of
+            // 2448-byte frames on CD.
             uint version = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(header.Slice(12, header.Length - 12));
             if (version == 5 && header.Length >= 64)
             {
@@ -553,8 +554,8 @@ public static partial class Detector
             }
             else if (version == 4 && header.Length >= 108)
             {
-                uint flags = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(header.Slice(16, header.Length - 16));
-                type = (flags & 2) != 0 ? "cd" : "dvd";
+                uint hunkBytes = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(header.Slice(44, header.Length - 44));
+                type = hunkBytes % 2448 == 0 ? "cd" : "dvd";
                 return type;
             }
 

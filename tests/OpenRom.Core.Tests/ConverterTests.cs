@@ -20,7 +20,7 @@ public sealed class ConverterTests : IDisposable
     private static byte[] Ps2Iso() => Discs.Iso("PLAYSTATION", ("SYSTEM.CNF", Discs.Text("BOOT2 = cdrom0:\\SLUS_200.01;1\r\n")), ("DATA.BIN", new byte[300 * 2048]));
 
     internal static (bool Ok, ConversionJob Job, string Log) Convert(string file, string target, string? outputDir = null,
-        string? media = null, string audioCodec = "flac", bool verify = false)
+        string? media = null, string? audioCodec = "flac", bool verify = false, string compression = "Normal")
     {
         var log = new StringBuilder();
         var job = new ConversionJob
@@ -28,7 +28,7 @@ public sealed class ConverterTests : IDisposable
             FilePath = file,
             OutputDir = outputDir ?? Path.GetDirectoryName(Path.GetFullPath(file))!,
             TargetFormat = target,
-            Compression = "Normal",
+            Compression = compression,
             Verify = verify,
             Media = media,
             AudioCodec = audioCodec,
@@ -58,6 +58,15 @@ public sealed class ConverterTests : IDisposable
         Assert.Contains(" createcd ", cd.Log);
         Assert.Equal(("dvd", "cd"), (Detector.DetectFile(_dir.PathOf("iso/ps2.chd")).ChdType, Detector.DetectFile(_dir.PathOf("iso/ps1.chd")).ChdType));
         Assert.Equal("PS1", ChdInspector.GuessPlatform(_dir.PathOf("iso/ps1.chd")));
+        // A version 4 header: read-only CD hunks of 4 frames, writable 4096-byte hunks.
+        foreach (var (flags, hunk, type) in new[] { (0, 4 * 2448, "cd"), (2, 4096, "dvd") })
+        {
+            var v4 = new byte[108];
+            Discs.Text("MComprHD").CopyTo(v4, 0);
+            foreach (var (at, value) in new[] { (8, 108), (12, 4), (16, flags), (44, hunk) })
+                BinaryPrimitives.WriteInt32BigEndian(v4.AsSpan(at), value);
+            Assert.Equal(type, Detector.DetectFile(_dir.Write($"iso/v4{type}.chd", v4)).ChdType);
+        }
 
         AssertConverted(Convert(_dir.PathOf("iso/ps2.chd"), "ISO", _dir.PathOf("back")), _dir.PathOf("back/ps2.iso"));
         Assert.Equal(File.ReadAllBytes(ps2), File.ReadAllBytes(_dir.PathOf("back/ps2.iso")));
@@ -111,7 +120,10 @@ public sealed class ConverterTests : IDisposable
         var flac = Convert(cue, "CHD", _dir.PathOf("flac"));
         var compat = Convert(cue, "CHD", _dir.PathOf("compat"), audioCodec: "compat");
         var lossy = Convert(cue, "CHD", _dir.PathOf("lossy"), audioCodec: "lossy");
+        var max = Convert(cue, "CHD", _dir.PathOf("max"), audioCodec: null, compression: "Max");
 
+        AssertConverted(max, _dir.PathOf("max/disc.chd"));
+        Assert.Contains("--compression cdlz,cdzs,cdfl", max.Log);
         AssertConverted(flac, _dir.PathOf("flac/disc.chd"));
         AssertConverted(compat, _dir.PathOf("compat/disc.chd"));
         AssertConverted(lossy, _dir.PathOf("lossy/disc.chd"));

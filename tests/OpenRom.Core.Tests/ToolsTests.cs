@@ -89,6 +89,15 @@ public sealed class ToolsTests : IDisposable
             File.ReadAllText(result.MergedCuePath));
         Assert.Equal(100, progress[^1]);
 
+        // Two tracks under one FILE line share its bytes: the file is copied once.
+        var shared = _dir.Write("merge/shared.cue",
+            "FILE \"t1.bin\" BINARY\n  TRACK 01 MODE2/2352\n    INDEX 01 00:00:00\n  TRACK 02 MODE2/2352\n    INDEX 01 00:04:00\n" +
+            "FILE \"t2.bin\" BINARY\n  TRACK 03 AUDIO\n    INDEX 01 00:00:00\n");
+        var sharedResult = BinMerger.MergeBins(shared, _dir.PathOf("merged"));
+        Assert.Equal(525L * 2352, new FileInfo(sharedResult.MergedBinPath).Length);
+        Assert.EndsWith("  TRACK 02 MODE2/2352\n    INDEX 01 00:04:00\n  TRACK 03 AUDIO\n    INDEX 01 00:06:00\n",
+            File.ReadAllText(sharedResult.MergedCuePath));
+
         File.Delete(_dir.PathOf("merge/t2.bin"));
         Assert.Throws<FileNotFoundException>(() => BinMerger.MergeBins(cue, _dir.PathOf("merged2")));
         Assert.False(Directory.EnumerateFiles(_dir.PathOf("merged2")).Any());
