@@ -504,6 +504,8 @@ public sealed class DcpPatcher
                     }
                     else
                     {
+                        // A partly written output must not be copied into the disc.
+                        File.Delete(tempOutput);
                         Log($"[DCP xdelta ERROR] {targetName}: {res.StdErr.Trim()}");
                     }
                 }

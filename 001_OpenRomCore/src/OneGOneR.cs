@@ -16,7 +16,7 @@ public static partial class OneGOneR
     /// <summary>
     /// Applied to the lowercased name, so "Rev", "REV" and "Revision" all match.
     /// </summary>
-    [GeneratedRegex(@"\b(?:rev|revision)[\s\._]*([0-9a-z]+)\b")]
+    [GeneratedRegex(@"\b(?:revision|rev)[\s\._]*([0-9a-z]+)\b")]
     private static partial Regex RevisionRegex();
 
     /// <summary>

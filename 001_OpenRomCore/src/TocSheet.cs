@@ -95,9 +95,13 @@ public static partial class TocSheet
             {
                 if (!IsToc(file.FullName)) continue;
                 // Parse resolves each file name against the sheet's directory, so full paths are
-                // compared, ignoring case.
-                if (Parse(file.FullName).Any(t => string.Equals(t.File, bin, StringComparison.OrdinalIgnoreCase)))
-                    return file.FullName;
+                // compared, ignoring case. A sheet that fails to parse is passed over.
+                try
+                {
+                    if (Parse(file.FullName).Any(t => string.Equals(t.File, bin, StringComparison.OrdinalIgnoreCase)))
+                        return file.FullName;
+                }
+                catch { }
             }
         }
         catch { }
@@ -178,7 +182,7 @@ public static partial class TocSheet
                     track.Frames = f.Groups[3].Success ? MsfToFrames(f.Groups[3].Value) : null;
                     track.FileLine = line;
                     track.FileNameEnd = f.Groups[1].Index + f.Groups[1].Length + 1;
-                    track.Swap = text.Contains(" SWAP", StringComparison.OrdinalIgnoreCase);
+                    track.Swap = text[track.FileNameEnd..].Contains(" SWAP", StringComparison.OrdinalIgnoreCase);
                     continue;
                 }
 

@@ -238,9 +238,10 @@ public static class PatchBuilder
     /// gives back the original), hence the two checksums over both files.</summary>
     private static byte[] BuildUps(byte[] original, byte[] modified)
     {
-        // Past the original's end, the XOR is taken against zero, so the new bytes themselves are
-        // stored.
-        byte Xor(int i) => (byte)((i < original.Length ? original[i] : 0) ^ modified[i]);
+        // Past either file's end, the XOR is taken against zero, so the other file's bytes
+        // themselves are stored: the patch covers the longer of the two.
+        byte Xor(int i) => (byte)((i < original.Length ? original[i] : 0) ^ (i < modified.Length ? modified[i] : 0));
+        int size = Math.Max(original.Length, modified.Length);
 
         using var ms = new MemoryStream();
         ms.Write("UPS1"u8);
@@ -249,12 +250,12 @@ public static class PatchBuilder
 
         int last = 0;
         int i = 0;
-        while (i < modified.Length)
+        while (i < size)
         {
             if (Xor(i) == 0) { i++; continue; }
             // The distance counts from the byte after the previous block's terminator.
             EncodeNumber(ms, i - last);
-            while (i < modified.Length && Xor(i) != 0) ms.WriteByte(Xor(i++));
+            while (i < size && Xor(i) != 0) ms.WriteByte(Xor(i++));
             ms.WriteByte(0);
             // The terminator stands for a byte whose XOR is zero. Example: blocks at 5..6 and at
             // 10 write the distances 5 and 2.
