@@ -354,6 +354,13 @@ public partial class ToolsView : System.Windows.Controls.UserControl
             // break the enumeration.
             foreach (QueueItem item in _queue.ToList())
             {
+                // An item done in an earlier run is not redone; its source may be gone. A failed
+                // one is tried again.
+                if (item.Status == "Done")
+                {
+                    continue;
+                }
+
                 // Checked again here because the format may have been switched to compression, or
                 // the file changed, since it was added.
                 if (!extract && Compressor.IsAlreadyCompressed(item.FilePath))
