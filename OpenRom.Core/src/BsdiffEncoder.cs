@@ -23,13 +23,13 @@ public sealed class BsdiffEncoder
 
         // The suffix array over oldData lets Search find the longest match in oldData for each
         // position of newData.
-        var I = BuildSuffixArray(oldData);
+        var suffixes = BuildSuffixArray(oldData);
 
         // Control triplets, bytewise differences, and literal new bytes go to separate streams
         // because each block is compressed on its own.
-        using var cms = new MemoryStream();
-        using var cdb = new MemoryStream();
-        using var cxs = new MemoryStream();
+        using var controlStream = new MemoryStream();
+        using var diffStream = new MemoryStream();
+        using var extraStream = new MemoryStream();
 
         int lastScan = 0, lastPos = 0, lastOffset = 0;
         int scan = 0, matchLen = 0, matchPos = 0;
@@ -44,7 +44,7 @@ public sealed class BsdiffEncoder
 
             for (; scan < newSize; scan++)
             {
-                (matchLen, matchPos) = Search(I, oldData, newData, scan, 0, oldSize);
+                (matchLen, matchPos) = Search(suffixes, oldData, newData, scan, 0, oldSize);
 
                 for (; scsc < scan + matchLen; scsc++)
                 {
@@ -129,21 +129,21 @@ public sealed class BsdiffEncoder
                 {
                     // Subtraction wraps modulo 256; applying the patch adds it back with the same
                     // wrap.
-                    cdb.WriteByte((byte)(newData[lastScan + i] - oldData[lastPos + i]));
+                    diffStream.WriteByte((byte)(newData[lastScan + i] - oldData[lastPos + i]));
                 }
 
                 // Write extra data (newData extra)
                 lene = scan - lenb - (lastScan + lenf);
                 // lene bytes between the two aligned regions have no match and are stored
                 // verbatim.
-                cxs.Write(newData, lastScan + lenf, lene);
+                extraStream.Write(newData, lastScan + lenf, lene);
 
                 // Write control triplet: x=lenf (diff), y=lene (extra), z=adjustment to oldData offset
-                WriteOffT(cms, lenf);
-                WriteOffT(cms, lene);
+                WriteOffT(controlStream, lenf);
+                WriteOffT(controlStream, lene);
                 // This is a seek delta that moves the old pointer from the end of the diff region
                 // to where the backward extension starts.
-                WriteOffT(cms, (matchPos - lenb) - (lastPos + lenf));
+                WriteOffT(controlStream, (matchPos - lenb) - (lastPos + lenf));
 
                 // lastOffset is the displacement between oldData and newData that the next round
                 // uses to score the current alignment.
@@ -153,9 +153,9 @@ public sealed class BsdiffEncoder
             }
         }
 
-        var ctrlCompressed = BZip2Compress(cms);
-        var diffCompressed = BZip2Compress(cdb);
-        var extraCompressed = BZip2Compress(cxs);
+        var ctrlCompressed = BZip2Compress(controlStream);
+        var diffCompressed = BZip2Compress(diffStream);
+        var extraCompressed = BZip2Compress(extraStream);
 
         using var ms = new MemoryStream();
         // The extra block has no length field; it runs to the end of the patch.
@@ -205,15 +205,15 @@ public sealed class BsdiffEncoder
     internal static int[] BuildSuffixArray(ReadOnlySpan<byte> data)
     {
         int n = data.Length;
-        var I = new int[n];
-        if (n == 0) return I;
+        var suffixes = new int[n];
+        if (n == 0) return suffixes;
 
         var rank = new int[n];
         var tmpRank = new int[n];
 
         for (int i = 0; i < n; i++)
         {
-            I[i] = i;
+            suffixes[i] = i;
             rank[i] = data[i]; // Base rank is byte value (0..255)
         }
 
@@ -232,26 +232,26 @@ public sealed class BsdiffEncoder
                 return ra.CompareTo(rb);
             }
 
-            Array.Sort(I, Compare);
+            Array.Sort(suffixes, Compare);
 
             // Re-rank suffixes
-            tmpRank[I[0]] = 0;
+            tmpRank[suffixes[0]] = 0;
             for (int i = 1; i < n; i++)
             {
                 // Equal (rank, next-rank) pairs share a rank, so ranks stay dense from 0.
-                tmpRank[I[i]] = tmpRank[I[i - 1]] + (Compare(I[i - 1], I[i]) < 0 ? 1 : 0);
+                tmpRank[suffixes[i]] = tmpRank[suffixes[i - 1]] + (Compare(suffixes[i - 1], suffixes[i]) < 0 ? 1 : 0);
             }
 
             // Swap ranks
             (rank, tmpRank) = (tmpRank, rank);
 
             // If all ranks are unique, we are done
-            if (rank[I[n - 1]] == n - 1 || step >= n) break;
+            if (rank[suffixes[n - 1]] == n - 1 || step >= n) break;
 
             step <<= 1;
         }
 
-        return I;
+        return suffixes;
     }
 
     /// <summary>
