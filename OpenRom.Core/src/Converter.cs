@@ -232,7 +232,7 @@ public sealed partial class Converter
         try
         {
             Log($"[CHD] {Path.GetFileName(src)} → {Path.GetFileName(outPath)}");
-            return Run(new[] { chdman!, chdCmd, "-i", chdSource, "-o", outPath, "--compression", chdCompression }, job);
+            return Run(new[] { chdman, chdCmd, "-i", chdSource, "-o", outPath, "--compression", chdCompression }, job);
         }
         finally
         {
@@ -342,7 +342,7 @@ public sealed partial class Converter
     // ─────────────────────────────────────────────────────────────────
     private bool ToCso(ConversionJob job, string src)
     {
-        var tool = AppConfig.GetToolPath("maxcso")!;
+        var tool = AppConfig.GetToolPath("maxcso");
         var outPath = OutPath(job, src, ".cso");
         // Options are inserted at index 1, so they come before the input path. Any level other
         // than Max or High uses maxcso defaults.
@@ -360,7 +360,7 @@ public sealed partial class Converter
     // ─────────────────────────────────────────────────────────────────
     private bool CsoToIso(ConversionJob job, string src)
     {
-        var tool = AppConfig.GetToolPath("maxcso")!;
+        var tool = AppConfig.GetToolPath("maxcso");
         var outPath = OutPath(job, src, ".iso");
         Log($"[CSO→ISO] {Path.GetFileName(src)} → {Path.GetFileName(outPath)}");
         return Run(new[] { tool, "--decompress", src, "-o", outPath }, job);
@@ -371,7 +371,7 @@ public sealed partial class Converter
     // ─────────────────────────────────────────────────────────────────
     private bool ToEcm(ConversionJob job, string src)
     {
-        var tool = AppConfig.GetToolPath("ecm")!;
+        var tool = AppConfig.GetToolPath("ecm");
         var outPath = OutPath(job, src, "ecm");
         Log($"[ECM] {Path.GetFileName(src)} → {Path.GetFileName(outPath)}");
         return Run(new[] { tool, src, outPath }, job);
@@ -382,7 +382,7 @@ public sealed partial class Converter
     // ─────────────────────────────────────────────────────────────────
     private bool FromEcm(ConversionJob job, string src, string tgt)
     {
-        var tool = AppConfig.GetToolPath("unecm")!;
+        var tool = AppConfig.GetToolPath("unecm");
         var outPath = OutPath(job, src, tgt.ToLowerInvariant());
         Log($"[UNECM] {Path.GetFileName(src)} → {Path.GetFileName(outPath)}");
         var result = Run(new[] { tool, src, outPath }, job);
@@ -413,7 +413,7 @@ public sealed partial class Converter
     // ─────────────────────────────────────────────────────────────────
     private bool ToXiso(ConversionJob job, string src)
     {
-        var tool = AppConfig.GetToolPath("extract-xiso")!;
+        var tool = AppConfig.GetToolPath("extract-xiso");
         Log($"[XISO] {Path.GetFileName(src)} — repacking to XISO...");
         // extract-xiso repacks in-place: -r with the input ISO
         return Run(new[] { tool, "-r", src }, job);
@@ -424,7 +424,7 @@ public sealed partial class Converter
     // ─────────────────────────────────────────────────────────────────
     private bool XisoToFiles(ConversionJob job, string src)
     {
-        var tool = AppConfig.GetToolPath("extract-xiso")!;
+        var tool = AppConfig.GetToolPath("extract-xiso");
         var outDir = Path.Combine(job.OutputDir,
             $"{Path.GetFileNameWithoutExtension(src)}_extracted");
         // The folder is created before extraction and is left in place if the tool fails.
@@ -439,7 +439,7 @@ public sealed partial class Converter
     // ─────────────────────────────────────────────────────────────────
     private bool ToRvz(ConversionJob job, string src)
     {
-        var tool = AppConfig.GetToolPath("nodtool")!;
+        var tool = AppConfig.GetToolPath("nodtool");
         var outPath = OutPath(job, src, "rvz");
         Log($"[RVZ] {Path.GetFileName(src)} → {Path.GetFileName(outPath)}");
         return Run(new[] { tool, "convert", src, outPath }, job);
@@ -450,7 +450,7 @@ public sealed partial class Converter
     // ─────────────────────────────────────────────────────────────────
     private bool FromNodtool(ConversionJob job, string src)
     {
-        var tool = AppConfig.GetToolPath("nodtool")!;
+        var tool = AppConfig.GetToolPath("nodtool");
         var outPath = OutPath(job, src, "iso");
         var label = Path.GetExtension(src).ToUpperInvariant().Replace(".", "");
         Log($"[{label}→ISO] {Path.GetFileName(src)} → {Path.GetFileName(outPath)}");
@@ -462,7 +462,7 @@ public sealed partial class Converter
     // ─────────────────────────────────────────────────────────────────
     private bool NkitConvert(ConversionJob job, string src, string tgt)
     {
-        var tool = AppConfig.GetToolPath("nkit")!;
+        var tool = AppConfig.GetToolPath("nkit");
         // An NKIT target gets the double extension "nkit.iso".
         var extLabel = tgt == "NKIT" ? "nkit.iso" : tgt.ToLowerInvariant();
         var outPath = OutPath(job, src, extLabel);
@@ -475,7 +475,7 @@ public sealed partial class Converter
     // ─────────────────────────────────────────────────────────────────
     private bool XboxConvert(ConversionJob job, string src)
     {
-        var tool = AppConfig.GetToolPath("xgdtool")!;
+        var tool = AppConfig.GetToolPath("xgdtool");
         Log($"[Xbox→ISO] {Path.GetFileName(src)} → ISO via XGDTool");
         // The tool picks the output file name inside OutputDir.
         return Run(new[] { tool, "--xiso", src, "--out", job.OutputDir }, job);

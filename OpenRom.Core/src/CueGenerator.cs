@@ -66,7 +66,7 @@ public static class CueGenerator
         if (!File.Exists(binPath))
             throw new FileNotFoundException("BIN file not found: " + binPath, binPath);
 
-        var dir = !string.IsNullOrEmpty(outputDir) ? outputDir! : PathUtil.DirName(binPath);
+        var dir = !string.IsNullOrEmpty(outputDir) ? outputDir : PathUtil.DirName(binPath);
         Directory.CreateDirectory(dir);
 
         var binName = Path.GetFileName(binPath);

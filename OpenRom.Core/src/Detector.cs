@@ -512,7 +512,6 @@ public static partial class Detector
         byte[] buf;
         int n;
 
-        string type = "cd";
         try
         {
             using (var fs = File.OpenRead(filepath))
@@ -527,8 +526,7 @@ public static partial class Detector
             // file size.
             if (header.Length < 16 || !SublistEquals(header, 0, ChdMagic))
             {
-                type = ChdTypeBySize(size);
-                return type;
+                return ChdTypeBySize(size);
             }
 
             // The version is big-endian at byte 12. Version 5 needs 64 bytes for the hunk size at
@@ -543,32 +541,28 @@ public static partial class Detector
                 {
                     // GD-ROM shares the CD hunk size; the metadata tells them apart.
                     var firstMeta = System.Buffers.Binary.BinaryPrimitives.ReadInt64BigEndian(header.Slice(48, header.Length - 48));
-                    type = HasGdRomMetadata(filepath, firstMeta) ? "gd" : "cd";
-                    return type;
+                    return HasGdRomMetadata(filepath, firstMeta) ? "gd" : "cd";
                 }
                 if (hunkSize == 512 || hunkSize == 2048 || hunkSize == 4096)
                 {
-                    type = "dvd"; // extractable as ISO; exact media is unknowable here
-                    return type;
+                    return "dvd"; // extractable as ISO; exact media is unknowable here
                 }
             }
             else if (version == 4 && header.Length >= 108)
             {
                 uint hunkBytes = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(header.Slice(44, header.Length - 44));
-                type = hunkBytes % 2448 == 0 ? "cd" : "dvd";
-                return type;
+                return hunkBytes % 2448 == 0 ? "cd" : "dvd";
             }
 
             // Other versions and hunk sizes fall back to the size guess, as does any read error;
-            // if even the length can't be read the type stays "cd".
-            type = ChdTypeBySize(size);
+            // if even the length can't be read the type is "cd".
+            return ChdTypeBySize(size);
         }
         catch
         {
-            try { type = ChdTypeBySize(new FileInfo(filepath).Length); }
-            catch { type = "cd"; }
+            try { return ChdTypeBySize(new FileInfo(filepath).Length); }
+            catch { return "cd"; }
         }
-        return type;
     }
 
     /// <summary>
