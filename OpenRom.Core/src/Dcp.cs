@@ -458,7 +458,7 @@ public sealed class DcpPatcher
                 // Only one known suffix is removed, e.g. "xdelta/data/FILE.BIN.xdelta" becomes
                 // "data/FILE.BIN". A name with none of the suffixes targets the path as written.
                 string targetName = rel.Replace('\\', '/');
-                { if (XdeltaExtensions.FirstOrDefault(e => targetName.EndsWith(e, StringComparison.OrdinalIgnoreCase)) is { } dcpExt) targetName = targetName[..^dcpExt.Length]; }
+                if (XdeltaExtensions.FirstOrDefault(e => targetName.EndsWith(e, StringComparison.OrdinalIgnoreCase)) is { } suffix) targetName = targetName[..^suffix.Length];
 
                 // Deltas are extracted one at a time just before use, so two entries sharing a
                 // base name overwrite the temp copy only after the earlier one is done.

@@ -55,10 +55,10 @@ public sealed class EccEdc
                 if (index >= size) index -= size;
 
                 ecc1 ^= temp;
-                ecc0 = _eccFLut[(int)(ecc0 ^ temp) & 0xFF];
+                ecc0 = _eccFLut[(ecc0 ^ temp) & 0xFF];
             }
 
-            ecc0 = _eccBLut[(int)_eccFLut[ecc0] ^ ecc1];
+            ecc0 = _eccBLut[_eccFLut[ecc0] ^ ecc1];
             ecc[major] = ecc0;
             // ecc must hold 2*majorCount bytes: the first half is the P or Q parity, the second
             // half its xor partner.
