@@ -8,7 +8,6 @@ using OpenRom.Core.Patching;
 using OpenRom.Gui.Dialogs;
 using OpenRom.Gui.Models;
 using OpenRom.Gui.Services;
-using Loc = OpenRom.Gui.Services.Loc;
 
 namespace OpenRom.Gui.Views;
 
@@ -135,12 +134,9 @@ public partial class PatcherView : UserControl
     {
         // The pickers stay usable during the await, so the inputs are copied now. The background
         // task then uses the values from the moment of the click.
-        var romPath = _romPath;
-        var patchPath = _patchPath;
-        var outputPath = _outputPath;
-        var output = outputPath;
-        var patch = patchPath;
-        var rom = romPath;
+        var output = _outputPath;
+        var patch = _patchPath;
+        var rom = _romPath;
         var ssp = IsSsp;
         var ignoreChecksum = ApplyIgnoreChecksum.IsChecked == true;
 
@@ -279,14 +275,10 @@ public partial class PatcherView : UserControl
     {
         // The inputs are copied before the await, so changes made during the build do not affect
         // it.
-        var originalPath = _originalPath;
-        var modifiedPath = _modifiedPath;
-        var buildOutput = _buildOutput;
-        var selected = SelectedFormat;
-        var format = selected;
-        var output = buildOutput;
-        var modified = modifiedPath;
-        var original = originalPath;
+        var format = SelectedFormat;
+        var output = _buildOutput;
+        var modified = _modifiedPath;
+        var original = _originalPath;
 
         _building = true;
         BuildResult.Visibility = Visibility.Collapsed;
