@@ -88,7 +88,7 @@ public partial class ToolsView : System.Windows.Controls.UserControl
         /// </summary>
         public string StatusText => Status switch
         {
-            "Skipped" => OpenRom.Gui.Services.Loc.Instance["compressorSkipped"],
+            "Skipped" => Loc.Instance["compressorSkipped"],
             "Failed" when !string.IsNullOrEmpty(Error) => $"Failed: {Error}",
             _ => Status,
         };
@@ -165,7 +165,7 @@ public partial class ToolsView : System.Windows.Controls.UserControl
 
     private void RefreshTexts()
     {
-        M3uHint.Text = $"{OpenRom.Gui.Services.Loc.Instance["m3uDropHint"]} (CHD, BIN, CUE, ISO, GDI, IMG, CDI)";
+        M3uHint.Text = $"{Loc.Instance["m3uDropHint"]} (CHD, BIN, CUE, ISO, GDI, IMG, CDI)";
         RefreshCompressor();
     }
 
@@ -239,7 +239,7 @@ public partial class ToolsView : System.Windows.Controls.UserControl
         CompressorStart.IsEnabled = count > 0 && !_compressing;
         CompressorStart.Content = IsExtract
             ? $"Extract ({count} Files)"
-            : OpenRom.Gui.Services.Loc.Instance.Format("compressorButton", ("count", count));
+            : Loc.Instance.Format("compressorButton", ("count", count));
 
         // The level has no effect on extraction, so it is dimmed and disabled.
         CompressorLevel.IsEnabled = !IsExtract;
@@ -440,7 +440,7 @@ public partial class ToolsView : System.Windows.Controls.UserControl
 
     internal static int ParseDiscNumber(string path)
     {
-        System.Text.RegularExpressions.Match m = DiscNumberRegex().Match(Path.GetFileName(path));
+        Match m = DiscNumberRegex().Match(Path.GetFileName(path));
         // Names without a disc tag, or with a number too large for int, get 999 so they sort after
         // numbered discs. OrderBy is stable, so ties keep the order they were added in.
         return m.Success && int.TryParse(m.Groups[1].Value, out int n) ? n : 999;
@@ -517,7 +517,7 @@ public partial class ToolsView : System.Windows.Controls.UserControl
             string result = await Task.Run(() => M3uGenerator.GenerateM3u(discs, outputPath, true));
             // This runs back on the UI thread, since the await inside the lambda resumes on the
             // captured context.
-            M3uSuccess.Text = OpenRom.Gui.Services.Loc.Instance.Format(
+            M3uSuccess.Text = Loc.Instance.Format(
                 "m3uSuccess", ("filename", Path.GetFileName(result)));
         });
     }
@@ -533,7 +533,7 @@ public partial class ToolsView : System.Windows.Controls.UserControl
         {
             CueGenOutput.Text = Path.GetDirectoryName(path) ?? string.Empty;
         }
-        CueGenMode.Text = OpenRom.Gui.Services.Loc.Instance["cueGeneratorDetectedMode"] + ": "
+        CueGenMode.Text = Loc.Instance["cueGeneratorDetectedMode"] + ": "
             + CueGenerator.DetectBinMode(path);
         CueGenStart.IsEnabled = true;
     }
@@ -579,7 +579,7 @@ public partial class ToolsView : System.Windows.Controls.UserControl
         {
             string result = await Task.Run(() =>
                 CueGenerator.GenerateCue(bin, output.Length > 0 ? output : null));
-            CueGenSuccess.Text = OpenRom.Gui.Services.Loc.Instance.Format(
+            CueGenSuccess.Text = Loc.Instance.Format(
                 "cueGeneratorSuccess", ("filename", Path.GetFileName(result)));
         });
     }
@@ -611,7 +611,7 @@ public partial class ToolsView : System.Windows.Controls.UserControl
         }
 
         MergerBins.ItemsSource = bins.Select(Path.GetFileName).ToList();
-        MergerDetected.Text = OpenRom.Gui.Services.Loc.Instance.Format(
+        MergerDetected.Text = Loc.Instance.Format(
             "binMergerDetected", ("count", bins.Count));
         MergerStart.IsEnabled = true;
     }
@@ -675,7 +675,7 @@ public partial class ToolsView : System.Windows.Controls.UserControl
                     lastShown = rounded;
                     Dispatcher.BeginInvoke(() => MergerProgress.Value = pct);
                 }));
-            MergerSuccess.Text = OpenRom.Gui.Services.Loc.Instance.Format(
+            MergerSuccess.Text = Loc.Instance.Format(
                 "binMergerSuccess", ("filename", Path.GetFileName(result.MergedBinPath)));
         });
 
@@ -712,12 +712,12 @@ public partial class ToolsView : System.Windows.Controls.UserControl
             return;
         }
 
-        HeaderSystem.Text = $"{OpenRom.Gui.Services.Loc.Instance["headerRemoverSystem"]}: {info.System}";
+        HeaderSystem.Text = $"{Loc.Instance["headerRemoverSystem"]}: {info.System}";
         HeaderFound.Text = info.HasHeader
-            ? $"Header: ✅ {OpenRom.Gui.Services.Loc.Instance["headerRemoverFound"]} ({info.HeaderSize} bytes)"
-            : $"Header: ❌ {OpenRom.Gui.Services.Loc.Instance["headerRemoverNotFound"]}";
+            ? $"Header: ✅ {Loc.Instance["headerRemoverFound"]} ({info.HeaderSize} bytes)"
+            : $"Header: ❌ {Loc.Instance["headerRemoverNotFound"]}";
         HeaderFound.Foreground = info.HasHeader ? Ui.Brush("Ok") : Ui.Brush("Text2");
-        HeaderConfidence.Text = $"{OpenRom.Gui.Services.Loc.Instance["headerRemoverConfidence"]}: {info.Confidence}";
+        HeaderConfidence.Text = $"{Loc.Instance["headerRemoverConfidence"]}: {info.Confidence}";
     }
 
     private void OnHeaderPickRom(object sender, RoutedEventArgs e)
@@ -752,7 +752,7 @@ public partial class ToolsView : System.Windows.Controls.UserControl
         bool ok = await Guard(async () =>
         {
             string result = await Task.Run(() => HeaderRemover.RemoveHeader(rom, outputDir: null, backup));
-            HeaderSuccess.Text = OpenRom.Gui.Services.Loc.Instance.Format(
+            HeaderSuccess.Text = Loc.Instance.Format(
                 "headerRemoverSuccess", ("filename", Path.GetFileName(result)));
         });
 
@@ -1016,14 +1016,14 @@ public partial class ToolsView : System.Windows.Controls.UserControl
     private void OnCleanerMoveRegion(object sender, RoutedEventArgs e)
     {
         var button = (Button)sender;
-        if (((FrameworkElement)button).DataContext is not RegionRow row)
+        if (button.DataContext is not RegionRow row)
         {
             return;
         }
         // Number is one-based. The button Tag is "-1" for up and "1" for down, and the bounds
         // check keeps the swap inside the list.
         int index = row.Number - 1;
-        int target = index + int.Parse((string)((FrameworkElement)button).Tag);
+        int target = index + int.Parse((string)button.Tag);
         if (target < 0 || target >= _regionPriority.Count)
         {
             return;
