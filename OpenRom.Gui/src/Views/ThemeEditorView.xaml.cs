@@ -21,7 +21,7 @@ public partial class ThemeEditorView : UserControl
         Rebuild();
     }
 
-    private static System.Windows.Media.SolidColorBrush B(System.Windows.Media.Color color) => new(color);
+    private static System.Windows.Media.SolidColorBrush SolidBrush(System.Windows.Media.Color color) => new(color);
 
     /// <summary>
     /// Each pick calls Rebuild, so the rows are cleared first. The apply lambdas read _edited when
@@ -41,21 +41,21 @@ public partial class ThemeEditorView : UserControl
         AddRow("Terminal Text", _edited.TerminalText, c => _edited with { TerminalText = c });
 
         var theme = _edited;
-        PreviewFrame.Background = B(theme.Background);
+        PreviewFrame.Background = SolidBrush(theme.Background);
         PreviewFrame.CornerRadius = new CornerRadius(theme.BorderRadius);
         // Accent at alpha 102/255, which is 40% opacity.
-        PreviewFrame.BorderBrush = B(System.Windows.Media.Color.FromArgb(102, theme.Accent.R, theme.Accent.G, theme.Accent.B));
-        PreviewSidebar.Background = B(theme.SidebarBg);
+        PreviewFrame.BorderBrush = SolidBrush(System.Windows.Media.Color.FromArgb(102, theme.Accent.R, theme.Accent.G, theme.Accent.B));
+        PreviewSidebar.Background = SolidBrush(theme.SidebarBg);
         // Only the left corners are rounded, matching the frame's left edge.
         PreviewSidebar.CornerRadius = new CornerRadius(theme.BorderRadius, 0, 0, theme.BorderRadius);
-        PreviewLogo.Fill = PreviewNav1.Foreground = B(theme.Accent);
-        PreviewNav2.Foreground = PreviewNav3.Foreground = B(theme.TextSecondary);
-        PreviewCard.Background = B(theme.CardBg);
-        PreviewTitle.Foreground = B(theme.TextPrimary);
-        PreviewSub.Foreground = B(theme.TextSecondary);
-        PreviewTerminal.Background = B(theme.TerminalBg);
-        PreviewLog.Foreground = B(theme.TerminalText);
-        PreviewButton.Background = B(theme.Accent);
+        PreviewLogo.Fill = PreviewNav1.Foreground = SolidBrush(theme.Accent);
+        PreviewNav2.Foreground = PreviewNav3.Foreground = SolidBrush(theme.TextSecondary);
+        PreviewCard.Background = SolidBrush(theme.CardBg);
+        PreviewTitle.Foreground = SolidBrush(theme.TextPrimary);
+        PreviewSub.Foreground = SolidBrush(theme.TextSecondary);
+        PreviewTerminal.Background = SolidBrush(theme.TerminalBg);
+        PreviewLog.Foreground = SolidBrush(theme.TerminalText);
+        PreviewButton.Background = SolidBrush(theme.Accent);
         // Half the theme radius, e.g. 12 gives 6.
         PreviewButton.CornerRadius = new CornerRadius(theme.BorderRadius / 2);
     }
@@ -67,8 +67,8 @@ public partial class ThemeEditorView : UserControl
             Width = 36,
             Height = 36,
             CornerRadius = new CornerRadius(8),
-            Background = B(current),
-            BorderBrush = B(System.Windows.Media.Color.FromArgb(61, 255, 255, 255)),
+            Background = SolidBrush(current),
+            BorderBrush = SolidBrush(System.Windows.Media.Color.FromArgb(61, 255, 255, 255)),
             BorderThickness = new Thickness(1),
             Cursor = Cursors.Hand
         };
